@@ -19,8 +19,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Graph;
+using Microsoft.Graph.Authentication;
 using QopsProxy.Services;
-using User = Microsoft.Graph.User;
+using User = Microsoft.Graph.Models.User;
 
 namespace QopsProxy.Controllers
 {
@@ -61,12 +62,13 @@ namespace QopsProxy.Controllers
 
         public Dictionary<string, Dictionary<string, string>> UserIdMapping { get; }
 
-        public static async Task<User> GetUserFromHeader(string header)
+        public static async Task<User> GetUserFromHeader(string header, string graphUrl)
         {
             var tokenCredential = new BearerTokenCredential(header);
 
-            var graphServiceClient = new GraphServiceClient(tokenCredential, new[] { "https://graph.microsoft.com/mail.read" });
-            var user = await graphServiceClient.Me.Request().GetAsync();
+            var authenticationProvider = new AzureIdentityAuthenticationProvider(tokenCredential, new[] { new Uri(graphUrl).Host }, null, true, "https://graph.microsoft.com/mail.read");
+            var graphServiceClient = new GraphServiceClient(authenticationProvider, graphUrl);
+            var user = await graphServiceClient.Me.GetAsync();
             return user;
         }
 
@@ -153,7 +155,7 @@ namespace QopsProxy.Controllers
 
             try
             {
-                return await GetUserFromHeader(authheader);
+                return await GetUserFromHeader(authheader, Configuration["GraphUrl"]);
             }
             catch (Exception e)
             {
