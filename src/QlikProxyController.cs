@@ -103,17 +103,24 @@ namespace QopsProxy.Controllers
 
         private static async Task CleanupSockets(WebSocket webSocket, ClientWebSocket qlikSocket)
         {
-            var halfopened = _sockets.Where(x =>
-                x.ClientSocket.State == WebSocketState.Open ^ x.QlikSocket.State == WebSocketState.Open).ToList();
+            List<SocketPair> halfopened;
+            lock (_socketsListLock)
+            {
+                halfopened = _sockets.Where(x =>
+                    x.ClientSocket.State == WebSocketState.Open ^ x.QlikSocket.State == WebSocketState.Open).ToList();
+            }
             foreach (var o in halfopened)
             {
                 if (DateTimeOffset.UtcNow - o.Created > new TimeSpan(0, 0, 30))
                 {
-                    if (_problems.Count > 1000)
+                    lock (_socketsListLock)
                     {
-                        _problems.Clear();
+                        if (_problems.Count > 1000)
+                        {
+                            _problems.Clear();
+                        }
+                        _problems.Add(o);
                     }
-                    _problems.Add(o);
                     if (o.ClientSocket.State == WebSocketState.Open)
                     {
                         await o.ClientSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
@@ -129,7 +136,7 @@ namespace QopsProxy.Controllers
             {
                 if (_sockets.Count > 1000)
                 {
-                    _sockets.RemoveAll(x => x.ClientSocket.State == WebSocketState.Aborted && x.QlikSocket.State == WebSocketState.Closed);
+                    _sockets.RemoveAll(x => x.ClientSocket.State != WebSocketState.Open && x.QlikSocket.State != WebSocketState.Open);
                 }
                 _sockets.Add(new SocketPair(webSocket, qlikSocket));
             }
@@ -218,10 +225,17 @@ namespace QopsProxy.Controllers
                 }
                 LogFull("==WS {0} Received: {1}", socketId, message);
                 LogFull("==WS {0} Closed", socketId);
-                await @from.CloseAsync(
-                    receiveResult.CloseStatus.Value,
-                    receiveResult.CloseStatusDescription,
-                    CancellationToken.None);
+                if (@to.State == WebSocketState.Open)
+                {
+                    await @to.CloseOutputAsync(receiveResult.CloseStatus.Value, receiveResult.CloseStatusDescription, CancellationToken.None);
+                }
+                if (@from.State == WebSocketState.CloseReceived)
+                {
+                    await @from.CloseAsync(
+                        receiveResult.CloseStatus.Value,
+                        receiveResult.CloseStatusDescription,
+                        CancellationToken.None);
+                }
             }
             catch (Exception e)
             {
@@ -265,10 +279,10 @@ namespace QopsProxy.Controllers
             httpClient.Timeout = new TimeSpan(2, 0, 0);
             var httpRequestMessage = new HttpRequestMessage();
             httpRequestMessage.Method = new HttpMethod(context.Request.Method);
-            var keys = new Dictionary<string, string>();
+            var keys = new List<KeyValuePair<string, string>>();
             foreach (var qx in context.Request.Query)
             {
-                keys.Add(qx.Key, qx.Value);
+                keys.AddRange(qx.Value.Select(value => new KeyValuePair<string, string>(qx.Key, value)));
             }
             var formcontent = new FormUrlEncodedContent(keys);
             var qs = await formcontent.ReadAsStringAsync();
@@ -281,9 +295,9 @@ namespace QopsProxy.Controllers
             {
                 httpRequestMessage.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
             }
-            if (context.Request.ContentType!=null)
+            if (context.Request.ContentType!=null && httpRequestMessage.Content != null)
             {
-                httpRequestMessage.Content.Headers.ContentType = new MediaTypeHeaderValue(context.Request.ContentType);
+                httpRequestMessage.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(context.Request.ContentType);
             }
             httpRequestMessage.Headers.Remove("X-Qlik-User");
             httpRequestMessage.Headers.Add("X-Qlik-User", $"UserDirectory={UserDirectory};UserId={UserId}");
@@ -346,15 +360,15 @@ namespace QopsProxy.Controllers
             Logger.LogInformation("====== Proxying WS =====");
             using (var webSocket = await context.WebSockets.AcceptWebSocketAsync())
             {
-                var qlikSocket = new ClientWebSocket();
+                using var qlikSocket = new ClientWebSocket();
 
                 
                 var ccs = new CancellationTokenSource();
 
-                var keys = new Dictionary<string, string>();
+                var keys = new List<KeyValuePair<string, string>>();
                 foreach (var qx in context.Request.Query)
                 {
-                    keys.Add(qx.Key, qx.Value);
+                    keys.AddRange(qx.Value.Select(value => new KeyValuePair<string, string>(qx.Key, value)));
                 }
                 var qquery = new FormUrlEncodedContent(keys);
                 var qs = await qquery.ReadAsStringAsync();

@@ -103,7 +103,7 @@ namespace QopsProxy.Tests
             if (json != null)
             {
                 request.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(json));
-                request.Content.Headers.Add("Content-Type", "application/json");
+                request.Content.Headers.Add("Content-Type", "application/json; charset=utf-8");
             }
             return await _fixture.Proxy.CreateClient().SendAsync(request);
         }
@@ -127,6 +127,9 @@ namespace QopsProxy.Tests
             Assert.Equal("POST", (string)ticket["method"]);
             Assert.Equal("/qps/ticket", (string)ticket["path"]);
             Assert.Equal("{\"UserId\":\"anna.t\"}", (string)ticket["body"]);
+
+            var typedGet = await Relayed(HttpMethod.Get, "/qrs/app", Token("anna@example.com"), "");
+            Assert.Equal("GET", (string)typedGet["method"]);
 
             var hub = await Relayed(HttpMethod.Get, "/hub/stream", Token("anna@example.com"));
             Assert.Equal("/base/hub/stream", (string)hub["path"]);
@@ -154,6 +157,13 @@ namespace QopsProxy.Tests
                 Assert.Equal("UserDirectory=TESTDIR; UserId=anna.t", (string)answer["result"]["user"]);
             }
             await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (!_fixture.Logs.Messages.Contains("Listening finished") && DateTime.UtcNow < deadline)
+            {
+                await Task.Delay(50);
+            }
+            Assert.Contains("Listening finished", _fixture.Logs.Messages);
         }
 
         [Fact]
