@@ -41,7 +41,7 @@ namespace QopsProxy.Controllers
             QrsUrl = configuration["QlikUrls:QrsUrl"];
             QpsUrl = configuration["QlikUrls:QpsUrl"];
             EngineUrl = configuration["QlikUrls:EngineUrl"];
-            UserIdMapping = configuration.GetSection("UserIdMapping")?.GetChildren().ToDictionary(x=>x.Key, x=>x.GetChildren().ToDictionary(@as=>@as.Key, @by=>@by.Value)) ?? new Dictionary<string, Dictionary<string, string>>();
+            UserIdMapping = configuration.GetSection("UserIdMapping")?.GetChildren().ToDictionary(x=>x.Key, x=>x.GetChildren().ToDictionary(field=>field.Key, field=>field.Value)) ?? new Dictionary<string, Dictionary<string, string>>();
 
             AuthenticationCertificate = qlikClientCertificateContainer.Certificate;
             Configuration = configuration;
@@ -280,9 +280,9 @@ namespace QopsProxy.Controllers
             var httpRequestMessage = new HttpRequestMessage();
             httpRequestMessage.Method = new HttpMethod(context.Request.Method);
             var keys = new List<KeyValuePair<string, string>>();
-            foreach (var qx in context.Request.Query)
+            foreach (var parameter in context.Request.Query)
             {
-                keys.AddRange(qx.Value.Select(value => new KeyValuePair<string, string>(qx.Key, value)));
+                keys.AddRange(parameter.Value.Select(value => new KeyValuePair<string, string>(parameter.Key, value)));
             }
             var formcontent = new FormUrlEncodedContent(keys);
             var qs = await formcontent.ReadAsStringAsync();
@@ -366,12 +366,12 @@ namespace QopsProxy.Controllers
                 var ccs = new CancellationTokenSource();
 
                 var keys = new List<KeyValuePair<string, string>>();
-                foreach (var qx in context.Request.Query)
+                foreach (var parameter in context.Request.Query)
                 {
-                    keys.AddRange(qx.Value.Select(value => new KeyValuePair<string, string>(qx.Key, value)));
+                    keys.AddRange(parameter.Value.Select(value => new KeyValuePair<string, string>(parameter.Key, value)));
                 }
-                var qquery = new FormUrlEncodedContent(keys);
-                var qs = await qquery.ReadAsStringAsync();
+                var queryContent = new FormUrlEncodedContent(keys);
+                var qs = await queryContent.ReadAsStringAsync();
                 var url = GetApiUrlForPrefix(context.Request.Path, context.Request.Scheme.Replace("http", "ws"), qs);
                 Logger.LogInformation("=== Method: " + context.Request.Method);
                 Logger.LogInformation("=== SubProtocol: " + webSocket.SubProtocol);
@@ -388,10 +388,10 @@ namespace QopsProxy.Controllers
                 qlikSocket.Options.SetRequestHeader("X-Qlik-Session", "/");
                 qlikSocket.Options.SetRequestHeader("Sec-WebSocket-Accept",
                     context.Request.Headers["Sec-WebSocket-Key"].First());
-                var header1 = "UserDirectory=" + UserDirectory + "; UserId=" + UserId;
+                var qlikUserHeader = "UserDirectory=" + UserDirectory + "; UserId=" + UserId;
                 qlikSocket.Options.SetRequestHeader("X-Qlik-User",
-                    header1);
-                Logger.LogInformation("X-Qlik-User2={0}", header1);
+                    qlikUserHeader);
+                Logger.LogInformation("X-Qlik-User2={0}", qlikUserHeader);
 
                 LogFull("Certificate: {0}", qlikSocket.Options.ClientCertificates[qlikSocket.Options.ClientCertificates.Count - 1].GetRawCertDataString());
                 await qlikSocket.ConnectAsync(url, ccs.Token);
