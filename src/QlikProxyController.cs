@@ -68,8 +68,7 @@ namespace QopsProxy.Controllers
 
             var authenticationProvider = new AzureIdentityAuthenticationProvider(tokenCredential, new[] { new Uri(graphUrl).Host }, null, true, "https://graph.microsoft.com/mail.read");
             var graphServiceClient = new GraphServiceClient(authenticationProvider, graphUrl);
-            var user = await graphServiceClient.Me.GetAsync();
-            return user;
+            return await graphServiceClient.Me.GetAsync();
         }
 
         [HttpGet("{*url}", Order = Int32.MaxValue)]
@@ -363,8 +362,6 @@ namespace QopsProxy.Controllers
                 using var qlikSocket = new ClientWebSocket();
 
                 
-                var ccs = new CancellationTokenSource();
-
                 var keys = new List<KeyValuePair<string, string>>();
                 foreach (var parameter in context.Request.Query)
                 {
@@ -394,7 +391,7 @@ namespace QopsProxy.Controllers
                 Logger.LogInformation("X-Qlik-User2={0}", qlikUserHeader);
 
                 LogFull("Certificate: {0}", qlikSocket.Options.ClientCertificates[qlikSocket.Options.ClientCertificates.Count - 1].GetRawCertDataString());
-                await qlikSocket.ConnectAsync(url, ccs.Token);
+                await qlikSocket.ConnectAsync(url, CancellationToken.None);
                 Logger.LogInformation("QlikSocket connection: {0}; {1}", qlikSocket.State,
                     qlikSocket.CloseStatus);
                 await CleanupSockets(webSocket, qlikSocket);
