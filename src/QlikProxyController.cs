@@ -154,7 +154,7 @@ namespace QopsProxy.Controllers
             Logger.LogInformation("X-Qops-Authorization header present: {0}", authheader != null);
             if (authheader == null)
             {
-                HttpContext.Response.StatusCode = 403;
+                HttpContext.Response.StatusCode = StatusCodes.Status403Forbidden;
                 await HttpContext.Response.WriteAsync("X-Qops-Authorization header is required");
                 return null;
             }
@@ -166,7 +166,7 @@ namespace QopsProxy.Controllers
             catch (Exception e)
             {
                 Logger?.LogError("Cant read credentials: {0}", e);
-                HttpContext.Response.StatusCode = 403;
+                HttpContext.Response.StatusCode = StatusCodes.Status403Forbidden;
                 await HttpContext.Response.WriteAsync(e.Message);
                 return null;
             }
